@@ -15,7 +15,7 @@ namespace Installer
 {
     class Program
     {
-        private static string baseurl = AppDomain.CurrentDomain.BaseDirectory + @"\";
+        private static string baseurl = AppDomain.CurrentDomain.BaseDirectory;
         static void Main(string[] args)
         {
             string input;
@@ -402,7 +402,7 @@ namespace Installer
             StreamWriter sw = null;
             try
             {
-                sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + @"\InstallLog.txt", true);
+                sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "InstallLog.txt", true);
 
                 sw.WriteLine(DateTime.Now.ToString() + " | " + Message);
                 sw.Flush();

@@ -1,0 +1,2 @@
+net stop AlohaWindowsService
+net start AlohaWindowsService
