@@ -33,6 +33,7 @@ namespace ControlCenter
                 var context = listener.GetContext();
                 var query = context.Request.QueryString;
                 var answer = new Stores();
+                Console.WriteLine(context.Request.Url.PathAndQuery);
                 if (context.Request.Url.AbsolutePath != "/storelist.php")
                 {
                     context.Response.StatusCode = 404;
