@@ -78,7 +78,8 @@ namespace Tests
 
         bool AgentHas(string name)
         {
-            return File.Exists(Path.Combine(work, AgentFolder + @"\" + name)) || Directory.Exists(Path.Combine(work, AgentFolder + @"\" + name));
+            string path = Path.Combine(work, AgentFolder + @"\" + name);
+            return File.Exists(path) || Directory.Exists(path);
         }
 
         void AssertInstalled(string output)

@@ -46,9 +46,10 @@ namespace ControlCenter
                     answer.store = new List<Store>();
                     answer.password = Encrypt(data.password);
                 }
-                else if (data.store.Any(s => s.StoreNumber == query["storeid"]))
+                else
                 {
-                    answer.store = data.store.Where(s => s.StoreNumber == query["storeid"]).ToList();
+                    var found = data.store.Where(s => s.StoreNumber == query["storeid"]).ToList();
+                    answer.store = found.Count > 0 ? found : null;
                 }
                 context.Response.ContentType = "application/json; charset=utf-8";
                 serializer.WriteObject(context.Response.OutputStream, answer);
