@@ -130,6 +130,18 @@ namespace Tests
             Assert.Contains("/storelist.php?storeid=1001&password=a-newer-password", StopControlCenter());
         }
 
+        [Fact]
+        public void InstallStopsWhenTheRetryFindsNoStore()
+        {
+            string data = Path.Combine(iberDir, "stores.json");
+            File.WriteAllText(data, "{\"password\":\"a-newer-password\",\"store\":[]}");
+            StartControlCenter(data);
+            WriteKeyFile("1001");
+            Assert.Contains("ERROR : Config not available for store number in Control Center", Run("Installer.exe", "-install"));
+            Assert.False(AgentHas("AlohaWindowsService.exe"));
+            Assert.Contains("/storelist.php?storeid=1001&password=a-newer-password", StopControlCenter());
+        }
+
         [Theory]
         [InlineData(null, false, "ERROR : Problem with store number.  Cannot continue.")]
         [InlineData("9999", true, "ERROR : Config not available for store number in Control Center")]

@@ -96,7 +96,7 @@ namespace Installer
                     }
                 }
 
-                if (reqStoreConfigurationResult.store == null)
+                if (reqStoreConfigurationResult.store == null || reqStoreConfigurationResult.store.Count == 0)
                 {
                     WriteErrorLog("ERROR : Config not available for store number in Control Center");
                     Console.WriteLine("");

@@ -48,8 +48,7 @@ namespace ControlCenter
                 }
                 else
                 {
-                    var found = data.store.Where(s => s.StoreNumber == query["storeid"]).ToList();
-                    answer.store = found.Count > 0 ? found : null;
+                    answer.store = data.store.Where(s => s.StoreNumber == query["storeid"]).ToList();
                 }
                 context.Response.ContentType = "application/json; charset=utf-8";
                 serializer.WriteObject(context.Response.OutputStream, answer);
