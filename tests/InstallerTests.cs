@@ -11,7 +11,7 @@ namespace Tests
     public class InstallerTests : IDisposable
     {
         static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        static readonly string InstallerFolder = Path.Combine(Repo, "002_Installer/bin/Debug/net48");
+        static readonly string InstallerFolder = Path.Combine(Repo, "Installer/bin/Debug/net48");
         static readonly string ShippedStores = Path.Combine(Repo, "stubs/ControlCenter/stores.json");
         const string AgentFolder = @"C:\Program Files\Mivovio\adcagent";
         readonly string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
