@@ -15,7 +15,7 @@ namespace Installer
 {
     class Program
     {
-        private static string baseurl = AppDomain.CurrentDomain.BaseDirectory;
+        private static string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         static void Main(string[] args)
         {
             string input;
@@ -61,7 +61,7 @@ namespace Installer
         public static void Install()
         {
 
-            string futureDate;
+            string password;
             Console.WriteLine("");
             Console.WriteLine("Please wait...");
 
@@ -90,8 +90,8 @@ namespace Installer
                 {
                     if (!string.IsNullOrWhiteSpace(reqStoreConfigurationResult.password))
                     {
-                        futureDate = Decrypt3DES(reqStoreConfigurationResult.password);
-                        reqStoreConfiguration = ServiceURL + "/storelist.php?storeid=" + GetStoreNumberFromConfig() + "&password=" + futureDate;
+                        password = DecryptDES(reqStoreConfigurationResult.password);
+                        reqStoreConfiguration = ServiceURL + "/storelist.php?storeid=" + GetStoreNumberFromConfig() + "&password=" + password;
                         reqStoreConfigurationResult = WebRequestJsSerializerMethod<Stores>(reqStoreConfiguration);
                     }
                 }
@@ -157,11 +157,11 @@ namespace Installer
                 File.Delete(@"C:\Program Files\Mivovio\adcagent\AlohaWindowsServicerestart.bat");
             }
 
-            File.Copy(baseurl + @"AlohaWindowsService.exe", @"C:\Program Files\Mivovio\adcagent\AlohaWindowsService.exe", true);
-            File.Copy(baseurl + @"AlohaWindowsService.exe.config", @"C:\Program Files\Mivovio\adcagent\AlohaWindowsService.exe.config", true);
-            File.Copy(baseurl + @"AWSSDK.dll", @"C:\Program Files\Mivovio\adcagent\AWSSDK.dll", true);
-            File.Copy(baseurl + @"Configuration.config", @"C:\Program Files\Mivovio\adcagent\Configuration.config", true);
-            File.Copy(baseurl + @"AlohaWindowsServicerestart.bat", @"C:\Program Files\Mivovio\adcagent\AlohaWindowsServicerestart.bat", true);
+            File.Copy(baseDirectory + @"AlohaWindowsService.exe", @"C:\Program Files\Mivovio\adcagent\AlohaWindowsService.exe", true);
+            File.Copy(baseDirectory + @"AlohaWindowsService.exe.config", @"C:\Program Files\Mivovio\adcagent\AlohaWindowsService.exe.config", true);
+            File.Copy(baseDirectory + @"AWSSDK.dll", @"C:\Program Files\Mivovio\adcagent\AWSSDK.dll", true);
+            File.Copy(baseDirectory + @"Configuration.config", @"C:\Program Files\Mivovio\adcagent\Configuration.config", true);
+            File.Copy(baseDirectory + @"AlohaWindowsServicerestart.bat", @"C:\Program Files\Mivovio\adcagent\AlohaWindowsServicerestart.bat", true);
 
             ProcessStartInfo proc = new ProcessStartInfo(@"C:\Program Files\Mivovio\adcagent\AlohaWindowsService.exe");
             proc.Arguments = "-install";
@@ -176,15 +176,15 @@ namespace Installer
             {
             }
 
-            Process process1 = new Process();
-            ProcessStartInfo startInfo1 = new ProcessStartInfo();
-            startInfo1.FileName = @"schtasks.exe";
-            startInfo1.Arguments = @"/Create /TN ""ADC Service Restart"" /xml ""C:\Program Files\Mivovio\adcagent\installer\adc-schedule.xml"" /RU SYSTEM /F";
-            process1.StartInfo = startInfo1;
+            Process process = new Process();
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.FileName = @"schtasks.exe";
+            startInfo.Arguments = @"/Create /TN ""ADC Service Restart"" /xml ""C:\Program Files\Mivovio\adcagent\installer\adc-schedule.xml"" /RU SYSTEM /F";
+            process.StartInfo = startInfo;
 
             try
             {
-                process1.Start();
+                process.Start();
             }
             catch (Win32Exception ex)
             {
@@ -234,15 +234,15 @@ namespace Installer
                     //Task completed exception, ignore
                 }
 
-                Process process1 = new Process();
-                ProcessStartInfo startInfo1 = new ProcessStartInfo();
-                startInfo1.FileName = @"schtasks.exe";
-                startInfo1.Arguments = @"/Delete /TN ""ADC Service Restart"" /F";
-                process1.StartInfo = startInfo1;
+                Process process = new Process();
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                startInfo.FileName = @"schtasks.exe";
+                startInfo.Arguments = @"/Delete /TN ""ADC Service Restart"" /F";
+                process.StartInfo = startInfo;
 
                 try
                 {
-                    process1.Start();
+                    process.Start();
                 }
                 catch (Win32Exception ex)
                 {
@@ -296,7 +296,7 @@ namespace Installer
             }
         }
 
-        //This code is used to fetch store Number of one from .env file, which is referring path is being save in app.config
+        // Reads the store number from the key file whose path is set in Configuration.config
         #region
         public static string GetStoreNumberFromConfig()
         {
@@ -332,7 +332,7 @@ namespace Installer
             catch (Exception e)
             {
                 WriteErrorLog("Unable to find UNITNUMBER");
-                Console.WriteLine("Unable to find UNITNUMBER: " + e.Message.ToString().Trim());
+                Console.WriteLine("Unable to find UNITNUMBER: " + e.Message.Trim());
             }
             finally
             {
@@ -345,24 +345,21 @@ namespace Installer
 
         public static string GetServicePassword()
         {
-            string StoreKeyPath = ConfigurationManager.AppSettings["ServicePassword"].ToString();
-
-            return StoreKeyPath;
+            return ConfigurationManager.AppSettings["ServicePassword"].ToString();
         }
         #endregion
 
         // For Serilizing JSON
         #region
-        internal static T WebRequestJsSerializerMethod<T>(string funtionUrl)
+        internal static T WebRequestJsSerializerMethod<T>(string url)
         {
-            string url = funtionUrl;
             Uri uri = new Uri(url);
             object dataContractObject = null;
-            WebRequest requestStream = WebRequest.Create(uri);
-            requestStream.Method = "GET";
-            requestStream.ContentType = "application/json; charset=utf-8";
+            WebRequest request = WebRequest.Create(uri);
+            request.Method = "GET";
+            request.ContentType = "application/json; charset=utf-8";
 
-            using (WebResponse response = requestStream.GetResponse())
+            using (WebResponse response = request.GetResponse())
             {
                 using (var readStream = response.GetResponseStream())
                 {
@@ -382,19 +379,19 @@ namespace Installer
 
         // For Token Decryption using Algorithm
         #region
-        public static string Decrypt3DES(string strString)
+        public static string DecryptDES(string encrypted)
         {
-            var objDataAttr1 = new DESCryptoServiceProvider();
-            objDataAttr1.Key = Encoding.UTF8.GetBytes("CHANGEME");
-            objDataAttr1.Mode = CipherMode.ECB;
-            objDataAttr1.Padding = PaddingMode.Zeros;
-            var objICrypt = objDataAttr1.CreateDecryptor();
+            var des = new DESCryptoServiceProvider();
+            des.Key = Encoding.UTF8.GetBytes("CHANGEME");
+            des.Mode = CipherMode.ECB;
+            des.Padding = PaddingMode.Zeros;
+            var decryptor = des.CreateDecryptor();
 
-            byte[] original = Convert.FromBase64String(strString);
-            byte[] singleString = objICrypt.TransformFinalBlock(original, 0, original.Length);
+            byte[] encryptedBytes = Convert.FromBase64String(encrypted);
+            byte[] decrypted = decryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
 
 
-            return Encoding.UTF8.GetString(singleString).Replace("\x00", "");
+            return Encoding.UTF8.GetString(decrypted).Replace("\x00", "");
         }
         #endregion
         public static void WriteErrorLog(string Message)

@@ -56,7 +56,7 @@ namespace ControlCenter
             }
         }
 
-        // The counterpart of the installer's Decrypt3DES: DES, ECB, zero padding, the same key.
+        // The counterpart of the installer's DecryptDES: DES, ECB, zero padding, the same key.
         static string Encrypt(string text)
         {
             var des = new DESCryptoServiceProvider();
